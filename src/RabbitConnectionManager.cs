@@ -78,7 +78,7 @@ namespace MileZo.MessageQueue.RabbitMq
         protected virtual async Task StartConnectionAsync()
         {
             // Retrying ends once the application begins stopping.
-            await _rabbitmqConnectRetryPolicy.ExecuteAsync(async (cancellationToke) =>
+            await _rabbitmqConnectRetryPolicy.ExecuteAsync(async (cancellationToken) =>
             {
                 _logger.LogWarning("尝试连接RabbitMQ");
                 // A new factory is built on each attempt. The connection name joins the client
