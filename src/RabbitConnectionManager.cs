@@ -116,7 +116,7 @@ namespace MileZo.MessageQueue.RabbitMq
                 UserName = _connectionSetting.UserName,
                 Password = _connectionSetting.Password,
                 RequestedHeartbeat = TimeSpan.FromSeconds(_connectionSetting.HeartBeatSeconds),
-                Port = (int)_connectionSetting.Port,
+                Port = _connectionSetting.Port,
                 Ssl = new SslOption()
                 {
                     Enabled = _connectionSetting.UseSsl,
